@@ -142,7 +142,7 @@ internal static class Launcher
         }
 
         long total = 0; foreach (string[] f in pending) total += ParseLong(f[2]);
-        long done = 0; bool ok = true; int idx = 0;
+        bool ok = true; int idx = 0;
         // Progress counts files, not bytes.
         if (pending.Count > 0) SetBar(0, pending.Count);
         foreach (string[] f in pending)
@@ -172,7 +172,6 @@ internal static class Launcher
                 // On failure the previous hash stays recorded, so the old file is still tracked
                 // for later removal.
                 if (state.ContainsKey(f[0])) newState[f[0]] = state[f[0]]; }
-            done += ParseLong(f[2]);
             SetBar(idx, pending.Count);
         }
 
@@ -236,7 +235,7 @@ internal static class Launcher
         while (!string.IsNullOrEmpty(d) && Path.GetFullPath(d).TrimEnd('\\').Length > root.Length)
         {
             string b = Path.GetFileName(d);
-            // Top-level game folders are kept even when empty.
+            // The game's Interface, AddOns, Data and Fonts folders are kept even when empty.
             if (b.Equals("AddOns", StringComparison.OrdinalIgnoreCase) || b.Equals("Interface", StringComparison.OrdinalIgnoreCase)
                 || b.Equals("Data", StringComparison.OrdinalIgnoreCase) || b.Equals("Fonts", StringComparison.OrdinalIgnoreCase)) break;
             if (Directory.GetFileSystemEntries(d).Length > 0) break;
